@@ -1,0 +1,12 @@
+using System;
+
+namespace WatchBPO3
+{
+    class NotValidKeyException : Exception
+    {
+        public NotValidKeyException(string message)
+            : base(message)
+        {
+        }
+    }
+}

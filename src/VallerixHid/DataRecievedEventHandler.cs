@@ -1,0 +1,4 @@
+namespace WatchBPO3.VallerixHid
+{
+    delegate void DataRecievedEventHandler(object sender, DataRecievedEventArgs args);
+}

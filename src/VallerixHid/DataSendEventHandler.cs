@@ -1,0 +1,4 @@
+namespace WatchBPO3.VallerixHid
+{
+    delegate void DataSendEventHandler(object sender, DataSendEventArgs args);
+}
