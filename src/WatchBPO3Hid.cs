@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Timers;
-using WatchBPO3.Decode.Report.Data;
 using WatchBPO3.VallerixHid;
 using WatchBPO3.Decode;
 using System.Threading;
