@@ -4,6 +4,9 @@ using WatchBPO3;
 using WatchBPO3.Stubs;
 using Xunit;
 
+// DataParser.ErrCount is static as well: no two tests run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace WatchBPO3.Tests
 {
     /// <summary>
