@@ -36,8 +36,6 @@ namespace WatchBPO3.Stubs
 
         public override void Write(byte[] buffer, int offset, int count)
         {
-            if (closed.IsCancellationRequested)
-                throw new ObjectDisposedException(GetType().Name);
             byte[] report = new byte[count];
             Array.Copy(buffer, offset, report, 0, count);
             foreach (byte[] inputReport in device.Answer(report))
