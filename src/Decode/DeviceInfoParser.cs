@@ -376,7 +376,7 @@ namespace WatchBPO3.Decode
                 bpmSetting.EveAFrom = dataAry[(2 + addr)];
                 bpmSetting.EveATo = dataAry[(3 + addr)];
                 bpmSetting.DiagTimes = dataAry[(4 + addr)];        
-                bpmSetting.WaitTime = dataAry[(5 + addr)] * 255 + dataAry[(6 + addr)];
+                bpmSetting.WaitTime = dataAry[(5 + addr)] * 256 + dataAry[(6 + addr)];
                 bpmSetting.RESTTime = dataAry[(7 + addr)];
                 bpmSetting.WorkingDay = dataAry[(8 + addr)];
                 BitArray arr = new BitArray(new Byte[] { dataAry[(9 + addr)] });

@@ -96,7 +96,7 @@ namespace WatchBPO3.Tests
             device.BPMSetting = new byte[] { 4, 9, 18, 23, 7, 1, 44, 5, 3, 0x11, 200, 0x81 };
             BPMSetting setting;
             Assert.True(DeviceInfoParser.ParseBPMSetting(hid.WriteCmd(CmdEnum.ReadBPMSetting), out setting));
-            Assert.Equal(new[] { 4, 9, 18, 23, 7, 255 + 44, 5, 3, 200 },
+            Assert.Equal(new[] { 4, 9, 18, 23, 7, 256 + 44, 5, 3, 200 },
                 new[] { setting.MorAFrom, setting.MorATo, setting.EveAFrom, setting.EveATo, setting.DiagTimes, setting.WaitTime, setting.RESTTime, setting.WorkingDay, setting.MemorySet });
             Assert.True(setting.Setting1.Linear_Or_Passive_Value && setting.Setting1.BeepOn_Or_BeepOff);
             Assert.False(setting.Setting1.SP40_Or_Standard_Sensor);

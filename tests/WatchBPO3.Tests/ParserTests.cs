@@ -130,7 +130,7 @@ namespace WatchBPO3.Tests
             {
                 BPMSetting setting;
                 Assert.True(DeviceInfoParser.ParseBPMSetting(reply, out setting));
-                Assert.Equal(new[] { 4, 9, 299, 5, 3, 200 }, new[] { setting.MorAFrom, setting.MorATo, setting.WaitTime, setting.RESTTime, setting.WorkingDay, setting.MemorySet });
+                Assert.Equal(new[] { 4, 9, 300, 5, 3, 200 }, new[] { setting.MorAFrom, setting.MorATo, setting.WaitTime, setting.RESTTime, setting.WorkingDay, setting.MemorySet });
                 Assert.True(setting.Setting1.O12h_Or_24h && setting.Setting2.ALL_PADOn_Or_PADOff);
                 Assert.False(setting.Setting1.Linear_Or_Passive_Value || setting.Setting2.ALL_AFIBOn_Or_AFIBOff);
             }
