@@ -366,7 +366,7 @@ namespace WatchBPO3.Decode
         {
             bpmSetting = new BPMSetting();
             //檢查量測資料
-            if (CheckSumData(dataAry, dataAry.Length))
+            if (dataAry.Length == 13 ? CheckSumData_ABPMSetting(dataAry, dataAry.Length) : CheckSumData(dataAry, dataAry.Length))
             {
                 // 如果len為13時, addr起始index為[0]
                 // 其他長度時, addr起始index為[1]

@@ -126,7 +126,8 @@ namespace WatchBPO3.Tests
             }
 
             byte[] bpm = { 4, 9, 18, 23, 7, 1, 44, 5, 3, 0x04, 200, 0x10 };
-            foreach (byte[] reply in new[] { WithByteChecksum(bpm), WithByteChecksum(new[] { Ack }.Concat(bpm)) })
+            byte[] bpm13 = bpm.Concat(new[] { (byte)bpm.Sum(b => b) }).ToArray();
+            foreach (byte[] reply in new[] { bpm13, WithByteChecksum(new[] { Ack }.Concat(bpm)) })
             {
                 BPMSetting setting;
                 Assert.True(DeviceInfoParser.ParseBPMSetting(reply, out setting));
