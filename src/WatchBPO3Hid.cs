@@ -630,6 +630,9 @@ namespace WatchBPO3
         public bool SendPCDateTime()
         {
             Flags.SendPCDateTime = true;
+            timer.Stop();
+            Flags.isTimeOut = false;
+            timer.Start();
             usb.SpecifiedDevice.SendData(Command.DoCommand(0x27));
             SpinWait.SpinUntil(() => false, 200);
             SpinWait.SpinUntil(()=> { return (setDatetimeFinish || Flags.isTimeOut);});
@@ -637,6 +640,7 @@ namespace WatchBPO3
             if (Flags.isTimeOut)
             {
                 Flags.isTimeOut = false;
+                Flags.SendPCDateTime = false;
                 setDatetimeCount = 0;
                 setDatetimeFlag = false;
                 return false;
@@ -652,6 +656,9 @@ namespace WatchBPO3
         {
             Flags.SendABPSetting = true;
             Command.SetABPSettingByteAry(abpsetting);
+            timer.Stop();
+            Flags.isTimeOut = false;
+            timer.Start();
             usb.SpecifiedDevice.SendData(Command.DoCommand(0xF3));
             SpinWait.SpinUntil(() => false, 200);
             SpinWait.SpinUntil(() =>
@@ -662,6 +669,7 @@ namespace WatchBPO3
             if (Flags.isTimeOut)
             {
                 Flags.isTimeOut = false;
+                Flags.SendABPSetting = false;
                 setABPDataCount = 0;
                 setABPDataFlag = false;
                 return false;
@@ -683,6 +691,9 @@ namespace WatchBPO3
         {
             Flags.SendIDAndClearData = true;
             Command.SetClearDataAndSetID(SetIDByte(ID), clearCasual, clearDiag, clearABP, clearMemo);
+            timer.Stop();
+            Flags.isTimeOut = false;
+            timer.Start();
             usb.SpecifiedDevice.SendData(Command.DoCommand(0x23));
             SpinWait.SpinUntil(() => false, 200);
             SpinWait.SpinUntil(() =>
@@ -693,6 +704,7 @@ namespace WatchBPO3
             if (Flags.isTimeOut)
             {
                 Flags.isTimeOut = false;
+                Flags.SendIDAndClearData = false;
                 setIDOrClearDataCount = 0;
                 setIDFlag = false;
                 return false;
@@ -708,6 +720,9 @@ namespace WatchBPO3
         {
             Command.SetABPSetBuffer(fiveSchedule);
             Flags.SendFiveScheduleSetting = true;
+            timer.Stop();
+            Flags.isTimeOut = false;
+            timer.Start();
             usb.SpecifiedDevice.SendData(Command.DoCommand(0xF5));
             SpinWait.SpinUntil(() => false, 200);
             SpinWait.SpinUntil(() =>
@@ -718,6 +733,7 @@ namespace WatchBPO3
             if (Flags.isTimeOut)
             {
                 Flags.isTimeOut = false;
+                Flags.SendFiveScheduleSetting = false;
                 set5ScheduleDataCount = 0;
                 setFiveScheduleFlag = false;
                 return false;

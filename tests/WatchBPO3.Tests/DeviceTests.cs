@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Threading.Tasks;
 using System.Windows.Forms;
+using HidSharp;
 using WatchBPO3;
 using WatchBPO3.Decode;
 using WatchBPO3.Stubs;
@@ -182,10 +184,33 @@ namespace WatchBPO3.Tests
             Assert.Equal(new[] { "2026-06-01 12:05:09", "2026-06-02 06:30:00" }, marks);
         }
 
+        /// <summary>
+        /// Call a set job twice while the device answers nothing: each call gives false in time, the second one too,
+        /// which finds the timer stopped by the first one's time-out; once the device answers again, a read is whole.
+        /// </summary>
+        private void AssertFalseWhenUnanswered(Func<bool> send)
+        {
+            // The stand-in takes what follows a set command as that command's data, so it answers nothing until 0xF3's 13 bytes have come.
+            using (HidStream other = device.Open())
+            {
+                other.Write(new byte[] { 0, 4, 0x12, 0x16, 0x18, 0xF3, 0, 0, 0 });
+                for (int i = 0; i < 2; i++)
+                {
+                    Task<bool> unanswered = Task.Run(send);
+                    Assert.True(unanswered.Wait(15000));
+                    Assert.False(unanswered.Result);
+                }
+                other.Write(new byte[] { 0, 5, 0, 0, 0, 0, 0, 0, 0 });
+            }
+            string id;
+            Assert.True(DeviceInfoParser.ParseDeviceID(hid.WriteCmd(CmdEnum.ReadID), out id));
+        }
+
         [Fact]
         public void SendPCDateTime_SetsTheDeviceClock()
         {
             device.Clock = new DateTime(2019, 1, 1);
+            AssertFalseWhenUnanswered(() => hid.SendPCDateTime());
             Assert.True(hid.SendPCDateTime());
             string clock;
             Assert.True(DeviceInfoParser.ParseDeviceDateTime(hid.WriteCmd(CmdEnum.ReadDeviceDateTime), out clock));
@@ -202,6 +227,7 @@ namespace WatchBPO3.Tests
                 DayPeriod = "7", NightPeriod = "22", DayInterval = "30", NightInterval = "60",
                 Hi_infPressure = "200", Silent = true, HideABPMData = false
             };
+            AssertFalseWhenUnanswered(() => hid.SendABPSetting(sent));
             Assert.True(hid.SendABPSetting(sent));
             ABPSetting read;
             Assert.True(DeviceInfoParser.ParseABPSetting(hid.WriteCmd(CmdEnum.ReadABPSetting), out read));
@@ -220,6 +246,7 @@ namespace WatchBPO3.Tests
             sent.ABPM_period_3 = new ABPMObj(18, 23, 30, true);
             sent.ABPM_period_4 = new ABPMObj(23, 6, 60, false);
             sent.ABPM_period_5.disable = true;
+            AssertFalseWhenUnanswered(() => hid.Send5ScheduleSetting(sent));
             Assert.True(hid.Send5ScheduleSetting(sent));
             ABPM_5ScheduleObj read;
             Assert.True(DeviceInfoParser.ParseABPM5ScheduleSetting(hid.WriteCmd(CmdEnum.ReadFiveScheduleSetting), out read));
@@ -238,6 +265,7 @@ namespace WatchBPO3.Tests
             device.UsualReadings.Add(MakeReading("2026-03-05 08:30", 128, 84, 71));
             device.ABPReadings.Add(MakeReading("2026-06-01 10:00", 120, 80, 70, Reading.Day));
             device.MemoMarks.Add(new DateTime(2026, 6, 1, 12, 5, 9));
+            AssertFalseWhenUnanswered(() => hid.SendIDAndClearData("NEW-ID-42", true, false, true, false));
             Assert.True(hid.SendIDAndClearData("NEW-ID-42", true, false, true, false));
 
             string id;
