@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 using System.Timers;
-using WatchBPO3.VallerixHid;
+using WatchBPO3.UsbHid;
 using WatchBPO3.Decode;
 using System.Threading;
 using System.Linq;
@@ -15,7 +15,7 @@ namespace WatchBPO3
     public class WatchBPO3Hid
     {
         #region Properties
-        VallerixHidPort usb;
+        UsbHidPort usb;
         private static int MaxDataSize { get; set; } = 6500;    //default max value
         byte[] dataAry = new byte[MaxDataSize];
         int dataCount = 0, dataNo = 0, dataSize = 0, byteArySize = 0;
@@ -66,7 +66,7 @@ namespace WatchBPO3
         #endregion
         public WatchBPO3Hid()
         {
-            usb = new VallerixHidPort();
+            usb = new UsbHidPort();
         }
 
         public bool CanCommunication { get; private set; }

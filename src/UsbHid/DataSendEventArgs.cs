@@ -1,6 +1,6 @@
 using System;
 
-namespace WatchBPO3.VallerixHid
+namespace WatchBPO3.UsbHid
 {
     /// <summary>
     /// An output report sent to the device, report ID at [0].

@@ -1,4 +1,4 @@
-namespace WatchBPO3.VallerixHid
+namespace WatchBPO3.UsbHid
 {
     delegate void DataRecievedEventHandler(object sender, DataRecievedEventArgs args);
 }

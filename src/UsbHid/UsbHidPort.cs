@@ -2,12 +2,12 @@ using System;
 using System.Windows.Forms;
 using HidSharp;
 
-namespace WatchBPO3.VallerixHid
+namespace WatchBPO3.UsbHid
 {
     /// <summary>
     /// Finds the USB HID device of VendorId and ProductId through HidSharp and reports its arrival, removal and data.
     /// </summary>
-    class VallerixHidPort
+    class UsbHidPort
     {
         private const int WM_DEVICECHANGE = 0x0219;
 

@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using HidSharp;
 
-namespace WatchBPO3.VallerixHid
+namespace WatchBPO3.UsbHid
 {
     /// <summary>
     /// The opened device: reads its input reports on a background thread and writes output reports to it.
@@ -10,9 +10,9 @@ namespace WatchBPO3.VallerixHid
     class SpecifiedDevice : IDisposable
     {
         private readonly HidStream stream;
-        private readonly VallerixHidPort port;
+        private readonly UsbHidPort port;
 
-        public SpecifiedDevice(HidStream stream, VallerixHidPort port)
+        public SpecifiedDevice(HidStream stream, UsbHidPort port)
         {
             this.stream = stream;
             this.port = port;

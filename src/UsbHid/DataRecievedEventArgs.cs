@@ -1,6 +1,6 @@
 using System;
 
-namespace WatchBPO3.VallerixHid
+namespace WatchBPO3.UsbHid
 {
     /// <summary>
     /// An input report received from the device, report ID at [0].
