@@ -66,10 +66,10 @@ namespace WatchBPO3
         {
             for (int i = 0; i != 8; ++i){ clearDataAndSetID[i] = 0xFF; }
                    
-            if (clearCasual){ clearDataAndSetID[0] = (byte)0x30; clearDataAndSetID[1] = (byte)0x30; }
-            if (clearDiag){ clearDataAndSetID[2] = (byte)0x31; clearDataAndSetID[3] = (byte)0x31; }
-            if (clearABP){ clearDataAndSetID[4] = (byte)0x32; clearDataAndSetID[5] = (byte)0x32; }
-            if (clearMemo){ clearDataAndSetID[6] = (byte)0x33; clearDataAndSetID[7] = (byte)0x33; }
+            if (clearCasual){ clearDataAndSetID[0] = 0x30; clearDataAndSetID[1] = 0x30; }
+            if (clearDiag){ clearDataAndSetID[2] = 0x31; clearDataAndSetID[3] = 0x31; }
+            if (clearABP){ clearDataAndSetID[4] = 0x32; clearDataAndSetID[5] = 0x32; }
+            if (clearMemo){ clearDataAndSetID[6] = 0x33; clearDataAndSetID[7] = 0x33; }
 
             Array.Copy(ID, 0, clearDataAndSetID, 8, 22);
 

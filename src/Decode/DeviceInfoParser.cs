@@ -370,7 +370,7 @@ namespace WatchBPO3.Decode
             {
                 // 如果len為13時, addr起始index為[0]
                 // 其他長度時, addr起始index為[1]
-                int addr = ( dataAry.Length == 13 )? (int)0 : (int)1;
+                int addr = ( dataAry.Length == 13 )? 0 : 1;
                 bpmSetting.MorAFrom = dataAry[(0 + addr)];
                 bpmSetting.MorATo = dataAry[(1  + addr)];
                 bpmSetting.EveAFrom = dataAry[(2 + addr)];
