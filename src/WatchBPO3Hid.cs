@@ -174,7 +174,7 @@ namespace WatchBPO3
             for (int i = 1; i < 10; i++)
             {
                 header = "F" + i;
-                if(string.Format("{0:X2}", RawDataByteAry[1], 16) == header)
+                if(string.Format("{0:X2}", RawDataByteAry[1]) == header)
                 {
                     for (int j = 2; j < i + 2; j++)
                     {
@@ -416,35 +416,23 @@ namespace WatchBPO3
             dataByte[7] = 0x30;
             byte[] writeBuffer = { 0x00, 0x07, 0, 0, 0, 0, 0, 0, 0 };
             char[] year = DateTime.Now.Year.ToString().ToCharArray();
-            byte y1 = Convert.ToByte(year[2]);
-            byte y2 = Convert.ToByte(year[3]);
-            dataByte[4] = y1;
-            dataByte[5] = y2;
+            dataByte[4] = Convert.ToByte(year[2]);
+            dataByte[5] = Convert.ToByte(year[3]);
             char[] month = string.Format("{0:00}", DateTime.Now.Month).ToCharArray();
-            byte m1 = Convert.ToByte(month[0]);
-            byte m2 = Convert.ToByte(month[1]);
-            dataByte[0] = m1;
-            dataByte[1] = m2;
+            dataByte[0] = Convert.ToByte(month[0]);
+            dataByte[1] = Convert.ToByte(month[1]);
             char[] day = string.Format("{0:00}", DateTime.Now.Day).ToCharArray();
-            byte d1 = Convert.ToByte(day[0]);
-            byte d2 = Convert.ToByte(day[1]);
-            dataByte[2] = d1;
-            dataByte[3] = d2;
+            dataByte[2] = Convert.ToByte(day[0]);
+            dataByte[3] = Convert.ToByte(day[1]);
             char[] hour = string.Format("{0:00}", DateTime.Now.Hour).ToCharArray();
-            byte h1 = Convert.ToByte(hour[0]);
-            byte h2 = Convert.ToByte(hour[1]);
-            dataByte[8] = h1;
-            dataByte[9] = h2;
+            dataByte[8] = Convert.ToByte(hour[0]);
+            dataByte[9] = Convert.ToByte(hour[1]);
             char[] minute = string.Format("{0:00}", DateTime.Now.Minute).ToCharArray();
-            byte min1 = Convert.ToByte(minute[0]);
-            byte min2 = Convert.ToByte(minute[1]);
-            dataByte[10] = min1;
-            dataByte[11] = min2;
+            dataByte[10] = Convert.ToByte(minute[0]);
+            dataByte[11] = Convert.ToByte(minute[1]);
             char[] second = string.Format("{0:00}", DateTime.Now.Second).ToCharArray();
-            byte s1 = Convert.ToByte(second[0]);
-            byte s2 = Convert.ToByte(second[1]);
-            dataByte[12] = s1;
-            dataByte[13] = s2;
+            dataByte[12] = Convert.ToByte(second[0]);
+            dataByte[13] = Convert.ToByte(second[1]);
 
             // Calculate SUM
             byte sumByte = 0;
@@ -475,11 +463,10 @@ namespace WatchBPO3
         /// </summary>
         private void SendSetIDCommand()
         {
-            byte[] writePCBuffer = new byte[34];
+            byte[] writePCBuffer = Command.ClearDataAndSetID;
             byte[] writeBuffer = new byte[9];
             writeBuffer[0] = 0x00;
             writeBuffer[1] = 0x07;
-            writePCBuffer = Command.ClearDataAndSetID;
             for (int i = 0; i < 4; i++)
             {
                 for (int j = 2; j < 9; j++)

@@ -18,7 +18,7 @@ namespace WatchBPO3.Decode
             string dn = ascii.GetString(byteAry);
             if (dn == "\x00\x00")
             {
-                return dn = "\x00";
+                return "\x00";
             }
             else
             {
@@ -34,7 +34,6 @@ namespace WatchBPO3.Decode
         public static byte[] StringToByte(string str)
         {
             byte[] asciiArray = ascii.GetBytes(str);
-            char[] dataChar = new char[2];
             byte[] nB = new byte[22];
             int j = 0;
             int k = 0;
@@ -115,12 +114,10 @@ namespace WatchBPO3.Decode
             if (a.Length != 8)
             {
                 int i = a.Length;
-                int j = 0;
                 while (i < 8)
                 {
                     b += "0";
                     i++;
-                    j++;
                 }
                 b += a;
             }
