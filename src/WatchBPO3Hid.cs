@@ -241,9 +241,9 @@ namespace WatchBPO3
                 {
                     Flags.SendIDAndClearData = false;
                     setIDFlag = true;
-                    Thread SendTimeThread = new Thread(new ThreadStart(SendSetIDCommand));
-                    SendTimeThread.IsBackground = true;
-                    SendTimeThread.Start();
+                    Thread SendIDThread = new Thread(new ThreadStart(SendSetIDCommand));
+                    SendIDThread.IsBackground = true;
+                    SendIDThread.Start();
                 }
                 if (setIDFlag)
                 {
@@ -260,9 +260,9 @@ namespace WatchBPO3
                 {
                     Flags.SendABPSetting = false;
                     setABPDataFlag = true;
-                    Thread SendTimeThread = new Thread(new ThreadStart(SendSetABPCommand));
-                    SendTimeThread.IsBackground = true;
-                    SendTimeThread.Start();
+                    Thread SendABPThread = new Thread(new ThreadStart(SendSetABPCommand));
+                    SendABPThread.IsBackground = true;
+                    SendABPThread.Start();
                 }
                 if (setABPDataFlag)
                 {
@@ -279,9 +279,9 @@ namespace WatchBPO3
                 {
                     Flags.SendFiveScheduleSetting = false;
                     setFiveScheduleFlag = true;
-                    Thread SendTimeThread = new Thread(new ThreadStart(SendSet5ScheduleCommand));
-                    SendTimeThread.IsBackground = true;
-                    SendTimeThread.Start();
+                    Thread Send5ScheduleThread = new Thread(new ThreadStart(SendSet5ScheduleCommand));
+                    Send5ScheduleThread.IsBackground = true;
+                    Send5ScheduleThread.Start();
                 }
                 if (setFiveScheduleFlag)
                 {

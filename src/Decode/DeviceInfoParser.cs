@@ -306,12 +306,12 @@ namespace WatchBPO3.Decode
         {
             abpSetting = new ABPSetting();            
 
-            int compare1 = 0;
+            int addr = 0;
             if(dataAry.Length == 14)
             {
-                compare1 = 1;
+                addr = 1;
             }
-            switch (compare1)
+            switch (addr)
             {
                 case 0:
                     if (!CheckSumData_ABPMSetting(dataAry, dataAry.Length))
@@ -328,19 +328,19 @@ namespace WatchBPO3.Decode
             }
 
             //Day Period
-            abpSetting.DayPeriod = dataAry[compare1].ToString();
+            abpSetting.DayPeriod = dataAry[addr].ToString();
             //Night Period
-            abpSetting.NightPeriod = dataAry[(1 + compare1)].ToString();
+            abpSetting.NightPeriod = dataAry[(1 + addr)].ToString();
             //Day Interval
-            abpSetting.DayInterval = dataAry[(2 + compare1)].ToString();
+            abpSetting.DayInterval = dataAry[(2 + addr)].ToString();
             //Night Interval
-            abpSetting.NightInterval = dataAry[(3 + compare1)].ToString();
+            abpSetting.NightInterval = dataAry[(3 + addr)].ToString();
             //Memory Set of memo
-            abpSetting.MemorySetOfMemo = dataAry[(4 + compare1)].ToString();
+            abpSetting.MemorySetOfMemo = dataAry[(4 + addr)].ToString();
             //Hi-infation pressure
-            abpSetting.Hi_infPressure = dataAry[(5 + compare1)].ToString();
+            abpSetting.Hi_infPressure = dataAry[(5 + addr)].ToString();
 
-            string case1 = FormatTransfer.To8bit(FormatTransfer.ByteToString(dataAry[(6 + compare1)]));
+            string case1 = FormatTransfer.To8bit(FormatTransfer.ByteToString(dataAry[(6 + addr)]));
 
             if (case1[6] != '0')
             {
@@ -351,7 +351,7 @@ namespace WatchBPO3.Decode
                 abpSetting.HideABPMData = true;
             }
             // Battery check
-            abpSetting.Batteryf = dataAry[(11 + compare1)] / 10.0f;
+            abpSetting.Batteryf = dataAry[(11 + addr)] / 10.0f;
 
             return true;
         }
