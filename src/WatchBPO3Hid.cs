@@ -101,6 +101,16 @@ namespace WatchBPO3
             timer.Enabled = false;
         }
 
+        /// <summary>
+        /// Start a set job's time-out afresh.
+        /// </summary>
+        private void StartTimeOut()
+        {
+            timer.Stop();
+            Flags.isTimeOut = false;
+            timer.Start();
+        }
+
         private void USBInit()
         {
             usb.ProductId = 0x5500;
@@ -617,9 +627,7 @@ namespace WatchBPO3
         public bool SendPCDateTime()
         {
             Flags.SendPCDateTime = true;
-            timer.Stop();
-            Flags.isTimeOut = false;
-            timer.Start();
+            StartTimeOut();
             usb.SpecifiedDevice.SendData(Command.DoCommand(0x27));
             SpinWait.SpinUntil(() => false, 200);
             SpinWait.SpinUntil(()=> { return (setDatetimeFinish || Flags.isTimeOut);});
@@ -643,9 +651,7 @@ namespace WatchBPO3
         {
             Flags.SendABPSetting = true;
             Command.SetABPSettingByteAry(abpsetting);
-            timer.Stop();
-            Flags.isTimeOut = false;
-            timer.Start();
+            StartTimeOut();
             usb.SpecifiedDevice.SendData(Command.DoCommand(0xF3));
             SpinWait.SpinUntil(() => false, 200);
             SpinWait.SpinUntil(() =>
@@ -678,9 +684,7 @@ namespace WatchBPO3
         {
             Flags.SendIDAndClearData = true;
             Command.SetClearDataAndSetID(SetIDByte(ID), clearCasual, clearDiag, clearABP, clearMemo);
-            timer.Stop();
-            Flags.isTimeOut = false;
-            timer.Start();
+            StartTimeOut();
             usb.SpecifiedDevice.SendData(Command.DoCommand(0x23));
             SpinWait.SpinUntil(() => false, 200);
             SpinWait.SpinUntil(() =>
@@ -707,9 +711,7 @@ namespace WatchBPO3
         {
             Command.SetABPSetBuffer(fiveSchedule);
             Flags.SendFiveScheduleSetting = true;
-            timer.Stop();
-            Flags.isTimeOut = false;
-            timer.Start();
+            StartTimeOut();
             usb.SpecifiedDevice.SendData(Command.DoCommand(0xF5));
             SpinWait.SpinUntil(() => false, 200);
             SpinWait.SpinUntil(() =>
